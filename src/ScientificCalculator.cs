@@ -181,7 +181,7 @@ public sealed partial class ScientificCalculator
     {
         if (!PastedSum.TryRead(text, culture, out var expression, out var display)) return false;
         double value;
-        try { value = ExpressionEvaluator.Evaluate(expression); }
+        try { value = (double)ExpressionEvaluator.Evaluate(expression); }
         catch (ExpressionException) { return false; }
         Clear();
         Expression = display + " =";

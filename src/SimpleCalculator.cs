@@ -2,6 +2,9 @@ using System.Globalization;
 
 namespace AICalc.Core;
 
+public enum BinaryOperator { None, Add, Subtract, Multiply, Divide }
+public enum UnaryOperator { Square, SquareRoot, Reciprocal }
+
 /// <summary>
 /// Logic for the basic mode: standard two-key arithmetic with
 /// <c>+ − × ÷</c>, the usual one-key operations (<c>%</c>, <c>x²</c>,
@@ -376,7 +379,7 @@ public sealed class SimpleCalculator
     /// <inheritdoc cref="Paste(string?)"/>
     public bool Paste(string? text, CultureInfo culture)
     {
-        if (!NumberParsing.TryParse(text, culture, out var value))
+        if (!NumberParsing.TryParse(text, culture, out decimal value))
         {
             return false;
         }

@@ -71,7 +71,7 @@ public static class AskContext
                 .Where(v => v != solveFor).Select(v => $"{Name(v)}={Num(Value(r, v))}"))
             + $", P/Y={Num(r.PY)}, C/Y={Num(r.CY)}{(r.Begin ? ", BGN" : ", END")}"
             + (reply.ExtraPayment is { } extra ? $", plus extraPayment={Num(extra)} on each payment" : ""),
-        { Kind: AskKind.Expression, Expression: { } expression } =>
+        { Kind: AskKind.Calculate, Expression: { } expression } =>
             $"You set up: sum {expression}{(reply.Money ? " (money)" : "")}",
         { Kind: AskKind.Clarify, Question: { } asked } =>
             $"You asked: {Quote(asked)}",

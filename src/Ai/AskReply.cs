@@ -3,6 +3,9 @@ using AICalc.Core.Financial;
 
 namespace AICalc.Core.Ai;
 
+public enum AskKind { Tvm, Calculate, Clarify, Help, Explain, Unsupported, Error }
+public enum AskDestination { Simple, Scientific, Keypad, Worksheets }
+
 /// <summary>What Ask says back. At most one of <see cref="Expression"/> and <see cref="TvmValues"/> is set.</summary>
 public sealed record AskReply(
     AskKind Kind,
@@ -195,14 +198,14 @@ public sealed record AskReply(
         var payments = Number("P/Y") is { } p && p is > 0 and <= 365 ? p : 12;
         var compounding = Number("C/Y") is { } c && c is > 0 and <= 365 ? c : payments;
         var inputs = new TvmInputs(
-            Number: Number("N") ?? 0,
-            IPercent: Number("I/Y") ?? 0,
-            PresentValue: Number("PV") ?? 0,
-            Payment: Number("PMT") ?? 0,
-            FutureValue: Number("FV") ?? 0,
-            PaymentsPerYear: payments,
-            CompoundingsPerYear: compounding,
-            BeginMode: tvm.TryGetProperty("BGN", out var bgn) && bgn.ValueKind == JsonValueKind.True);
+            N: Number("N") ?? 0,
+            IY: Number("I/Y") ?? 0,
+            PV: Number("PV") ?? 0,
+            PMT: Number("PMT") ?? 0,
+            FV: Number("FV") ?? 0,
+            PY: payments,
+            CY: compounding,
+            Begin: tvm.TryGetProperty("BGN", out var bgn) && bgn.ValueKind == JsonValueKind.True);
 
         // The sign is dropped, and an amount under half a cent is left off, since it wouldn't
         // change a payoff and would read in the UI as though it did.

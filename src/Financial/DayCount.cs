@@ -1,5 +1,7 @@
 namespace AICalc.Core.Financial;
 
+public enum DayCountBasis { Actual, Thirty360 }
+
 /// <summary>How a year is counted between two dates.</summary>
 public static class DayCount
 {

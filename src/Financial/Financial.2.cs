@@ -6,9 +6,9 @@ internal static class RootFinder
 {
     // refine roots by scanning for sign changes: samples spread across a log scale (negative too),
     // then bisect the crossing nearest zero.
-    public static double? Find(Func<double, double> f, double lo, double hi)
+    public static double? Find(Func<double, double> f, double from, double to)
     {
-        var samples = SamplePoints(lo, hi);
+        var samples = SamplePoints(from, to);
         (double a, double b)? bracket = null;
         // The loop below tests only later samples, so an exact root at the first sample is caught
         // here.
@@ -90,6 +90,8 @@ public static class InterestConversion
     }
 }
 
+public enum BreakevenVariable { FC, VC, P, PFT, Q }
+
 /// <summary>Closed-form break-even: profit = Price*Q − FixedCost − VarCost*Q.</summary>
 public static class Breakeven
 {
@@ -107,6 +109,8 @@ public static class Breakeven
     };
 }
 
+public enum ProfitMarginVariable { CST, SEL, MAR }
+
 /// <summary>Profit margin: selling = cost / (1 − margin%), margin = (selling − cost) / selling.</summary>
 public static class ProfitMargin
 {
@@ -120,6 +124,8 @@ public static class ProfitMargin
         _ => throw new ArgumentOutOfRangeException(nameof(target))
     };
 }
+
+public enum PercentChangeVariable { OLD, NEW, CH, PD }
 
 /// <summary>Percent change: new = old·(1 + %CH/100)^#PD.</summary>
 public static class PercentChange

@@ -1,5 +1,7 @@
 namespace AICalc.Core.Financial;
 
+public enum RegressionModel { OneVariable, Linear, Logarithmic, Exponential, Power }
+
 /// <summary>
 /// STAT mode: the DATA worksheet and its one- and two-variable statistics.
 /// </summary>

@@ -1,5 +1,7 @@
 namespace AICalc.Core.Financial;
 
+public enum TvmVariable { N, IY, PV, PMT, FV }
+
 /// <summary>
 /// The TVM worksheet's inputs: N, I/Y, PV, PMT and FV, the payments (P/Y) and
 /// compoundings (C/Y) per year, and whether payments fall at the start of each period.
