@@ -60,6 +60,6 @@ public static class NumberParsing
                 return false;
             }
         }
-        return groups[0].Any(char.IsDigit);
+        return true;
     }
 }

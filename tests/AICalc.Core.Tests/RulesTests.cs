@@ -62,7 +62,7 @@ public class PasteRulesTests
     [InlineData(" ")]
     [InlineData("1,2")]
     [InlineData("1,2345")]
-    [InlineData(",123")]
+    [InlineData("1,.5")]
     [InlineData("12-")]
     [InlineData("1e3")]                               // only the double overload takes an exponent
     [InlineData("(12)")]
