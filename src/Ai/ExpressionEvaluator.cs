@@ -138,8 +138,9 @@ public static class ExpressionEvaluator
             }
             if (exponent >= 0)
                 return result;
+            // A zero here is 0 itself, or a power too small for decimal whose reciprocal is too large.
             if (result == 0)
-                throw new ExpressionException("Division by zero.");
+                throw new ExpressionException(value == 0 ? "Division by zero." : "The result is too large.");
             return 1 / result;
         }
     }
