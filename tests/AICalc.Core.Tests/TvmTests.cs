@@ -5,7 +5,7 @@ namespace AICalc.Core.Tests;
 public class TvmTests
 {
     // 200,000 borrowed over 30 years at 6%, paid monthly.
-    private static readonly TvmInputs Loan = new(N: 360, IY: 6, PV: 200_000, PMT: -1199.1010503055138, FV: 0);
+    internal static readonly TvmInputs Loan = new(N: 360, IY: 6, PV: 200_000, PMT: -1199.1010503055138, FV: 0);
 
     [Theory]
     [InlineData(TvmVariable.N)]
@@ -16,11 +16,10 @@ public class TvmTests
     public void SolvesEachVariableOfOneLoan(TvmVariable target)
     {
         double[] values = [Loan.N, Loan.IY, Loan.PV, Loan.PMT, Loan.FV];
-        var unknown = (int)target;
-        values[unknown] = 0;
+        var expected = values[(int)target];
+        values[(int)target] = 0;
         var inputs = Loan with { N = values[0], IY = values[1], PV = values[2], PMT = values[3], FV = values[4] };
-        double[] expected = [Loan.N, Loan.IY, Loan.PV, Loan.PMT, Loan.FV];
-        Assert.Equal(expected[unknown], Tvm.Solve(target, inputs), 6);
+        Assert.Equal(expected, Tvm.Solve(target, inputs), 6);
     }
 
     [Theory]
@@ -75,7 +74,7 @@ public class TvmTests
 
 public class AmortizationTests
 {
-    private static readonly TvmInputs Loan = new(N: 360, IY: 6, PV: 200_000, PMT: -1199.1010503055138, FV: 0);
+    private static readonly TvmInputs Loan = TvmTests.Loan;
 
     [Fact]
     public void CalculatesARange()
