@@ -636,8 +636,9 @@ public sealed partial class ScientificCalculator
         if (n < 0 || r < 0 || n != Math.Floor(n) || r != Math.Floor(r) || r > n) return double.NaN;
         double counted = 1;
         // Dividing step by step by i + 1 keeps the nCr partial products small; the running value
-        // can pick up rounding, which Math.Round removes, e.g. 5 nCr 2 = 5/1 × 4/2 = 10.
-        for (int i = 0; i < r; i++) counted *= (n - i) / (combinations ? i + 1 : 1);
+        // can pick up rounding, which Math.Round removes, e.g. 5 nCr 2 = 5/1 × 4/2 = 10. Once the
+        // product overflows it stays infinite, so the loop stops there.
+        for (double i = 0; i < r && !double.IsInfinity(counted); i++) counted *= (n - i) / (combinations ? i + 1 : 1);
         return Math.Round(counted);
     }
 

@@ -1,7 +1,7 @@
 namespace AICalc.Core.Tests;
 
 /// <summary>Presses a row of keys, as the app's keypad does: digits, ".", "+-*/^", "=", "%",
-/// "~" for ±, "(", ")" and "E" for EE.</summary>
+/// "~" for ±, "(", ")", "E" for EE and "P" for nPr.</summary>
 internal static class Keys
 {
     public static SimpleCalculator Press(this SimpleCalculator calc, string keys)
@@ -51,6 +51,6 @@ internal static class Keys
     {
         ['+'] = ScientificOperator.Add, ['-'] = ScientificOperator.Subtract,
         ['*'] = ScientificOperator.Multiply, ['/'] = ScientificOperator.Divide,
-        ['^'] = ScientificOperator.Power,
+        ['^'] = ScientificOperator.Power, ['P'] = ScientificOperator.Permutations,
     };
 }

@@ -115,6 +115,7 @@ public class ScientificCalculatorTests
     [InlineData("5/0=", "Cannot divide by zero")]
     [InlineData("0/0=", "Result is undefined")]
     [InlineData("1+5/0+", "Cannot divide by zero")]
+    [InlineData("3000000000P3000000000=", "Overflow")]
     public void OperatorErrors(string keys, string error) =>
         Assert.Equal(error, new ScientificCalculator().Press(keys).Error);
 
