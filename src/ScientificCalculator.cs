@@ -168,6 +168,7 @@ public sealed partial class ScientificCalculator
     {
         if (!NumberParsing.TryParse(text, culture, out double value)) return false;
         BeginInput();
+        _operandText = null;
         ShowOperand(value);
         UpdateExpression();
         return true;

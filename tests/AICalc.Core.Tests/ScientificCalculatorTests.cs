@@ -74,6 +74,9 @@ public class ScientificCalculatorTests
         calc.ApplyFunction(ScientificFunction.Ln);
         calc.ToggleSign();
         Assert.Equal(("negate(ln(e))", "-1"), (calc.Expression, calc.Display));
+        calc.Paste("9", CultureInfo.InvariantCulture);     // a pasted number drops the function text
+        calc.Press("+");
+        Assert.Equal("9 +", calc.Expression);
     }
 
     [Fact]
