@@ -103,9 +103,10 @@ public static class Depreciation
 
             // Caps the year so the book value never drops below salvage, and so a negative formula
             // result never raises it. Declining balance can overshoot in a long year; when cost
-            // equals salvage, every row is zero.
+            // equals salvage, every row is zero. The subtraction can round a hair below salvage,
+            // so the book value is held at salvage.
             depreciation = Math.Clamp(depreciation, 0, remaining - x.Salvage);
-            remaining -= depreciation;
+            remaining = Math.Max(remaining - depreciation, x.Salvage);
             schedule.Add(new DepreciationYear(year, depreciation, remaining, remaining - x.Salvage));
         }
 

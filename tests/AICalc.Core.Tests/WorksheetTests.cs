@@ -113,6 +113,15 @@ public class DepreciationTests
         Assert.Equal(0, schedule[^1].Total, 9);
     }
 
+    [Fact]
+    public void AYearThatReachesSalvageLeavesTheNextAtZero()
+    {
+        var x = new DepreciationInputs(10_000, 333.3, 1, DepreciationMethod.DecliningBalance, StartMonth: 7);
+        var schedule = Depreciation.Schedule(x);
+        Assert.Equal("9666.7 0", string.Join(" ", schedule.Select(y => Math.Round(y.Depreciation, 6))));
+        Assert.Equal(333.3, schedule[^1].Remaining);
+    }
+
     [Theory]
     [InlineData(0, 1000, 1, 200, "The life (LIF) must be greater than zero.")]
     [InlineData(501, 1000, 1, 200, "The life (LIF) is too long.")]
