@@ -261,9 +261,18 @@ public sealed class SimpleCalculator
 
         // Only + and − take a share of the accumulator ("200 + 20 %" gives 40); with × or ÷
         // pending, 20 % is simply 0.2, so "50 × 20 %" multiplies by 0.2.
-        var result = _pending is BinaryOperator.Add or BinaryOperator.Subtract
-            ? _accumulator * _current / 100m
-            : _current / 100m;
+        decimal result;
+        try
+        {
+            result = _pending is BinaryOperator.Add or BinaryOperator.Subtract
+                ? _accumulator * _current / 100m
+                : _current / 100m;
+        }
+        catch (OverflowException)
+        {
+            SetError("Overflow");
+            return;
+        }
         ShowResult(result);
         _justEvaluated = false;
     }

@@ -75,6 +75,7 @@ public class SimpleCalculatorTests
     [InlineData("5/0=", "Cannot divide by zero")]
     [InlineData("0/0=", "Result is undefined")]
     [InlineData("9999999999999999*9999999999999999=", "Overflow")]
+    [InlineData("9999999999999999+9999999999999999%", "Overflow")]
     public void ErrorsStopTheRepeatAndClearOnTheNextKey(string keys, string error)
     {
         var calc = new SimpleCalculator().Press(keys);
