@@ -110,6 +110,7 @@ public sealed class SimpleCalculator
         {
             // A point typed as the first key of a fresh entry becomes "0." instead of a bare ".".
             _entry = "0.";
+            _current = 0m;
             _startNew = false;
             return;
         }
