@@ -45,6 +45,9 @@ public sealed class SimpleCalculator
     /// <summary>Just after "=", the next digit starts over instead of editing the result.</summary>
     private bool _justEvaluated;
 
+    /// <summary>Just after an operator, until a number or a result (√x, %, paste) takes its place.</summary>
+    private bool _operatorJustPressed;
+
     // -- state ----------------------------------------------------------
 
     /// <summary>The number on the main display — the entry being typed, or a result.</summary>
@@ -178,9 +181,9 @@ public sealed class SimpleCalculator
     {
         if (HasError || op == BinaryOperator.None) { return; }
 
-        // An operator after a freshly typed number folds the pending step first: "2 + 3 ×"
-        // computes 5 and makes it the new left side.
-        if (_pending != BinaryOperator.None && !_startNew)
+        // An operator after a freshly typed or computed number folds the pending step first:
+        // "2 + 3 ×" computes 5 and makes it the new left side.
+        if (_pending != BinaryOperator.None && (!_startNew || !_operatorJustPressed))
         {
             // On a failed fold TryApply has already set the error, so the new operator is not
             // recorded.
@@ -198,6 +201,7 @@ public sealed class SimpleCalculator
         _pending = op;
         Expression = $"{Show(_accumulator)} {Symbol(op)}";
         ShowResult(_accumulator);
+        _operatorJustPressed = true;
         _justEvaluated = false;
     }
 
@@ -430,6 +434,7 @@ public sealed class SimpleCalculator
         _entry = FormatNumber(value);
         // The next digit replaces this result rather than appending to its formatted text.
         _startNew = true;
+        _operatorJustPressed = false;
     }
 
     private bool TryApply(decimal left, BinaryOperator op, decimal right, out decimal result)
