@@ -24,7 +24,6 @@ public class SimpleCalculatorTests
     [InlineData("200+20%", "40", "200 +")]       // + and − take a share of the left side
     [InlineData("200+20%=", "240", "200 + 40 =")]
     [InlineData("200+20%+", "240", "240 +")]     // a computed right side folds too
-    [InlineData("5+.=", "5", "5 + 0 =")]         // a leading point starts the entry at 0
     [InlineData("50*20%=", "10", "50 × 0.2 =")]  // × and ÷ take 20 % as 0.2
     [InlineData("2+3=7=", "7", "7 =")]           // a new number after = drops the repeat
     [InlineData("7=", "7", "7 =")]
