@@ -636,6 +636,9 @@ public sealed partial class ScientificCalculator
     {
         if (n < 0 || r < 0 || n != Math.Floor(n) || r != Math.Floor(r) || r > n) return double.NaN;
         double counted = 1;
+        // n nCr r equals n nCr (n − r), and the smaller of the two keeps the partial products below
+        // the result.
+        if (combinations) r = Math.Min(r, n - r);
         // Dividing step by step by i + 1 keeps the nCr partial products small; the running value
         // can pick up rounding, which Math.Round removes, e.g. 5 nCr 2 = 5/1 × 4/2 = 10. Once the
         // product overflows it stays infinite, so the loop stops there.

@@ -169,6 +169,8 @@ public sealed class SimpleCalculator
             _entry = "-" + _entry;
         }
         _current = -_current;
+        // The negated total after an operator is now the right side, so the next operator folds it.
+        _operatorJustPressed = false;
     }
 
     // -- operators ------------------------------------------------------

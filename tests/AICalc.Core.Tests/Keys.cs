@@ -1,7 +1,7 @@
 namespace AICalc.Core.Tests;
 
 /// <summary>Presses a row of keys, as the app's keypad does: digits, ".", "+-*/^", "=", "%",
-/// "~" for ±, "(", ")", "E" for EE and "P" for nPr.</summary>
+/// "~" for ±, "(", ")", "E" for EE, "P" for nPr and "C" for nCr.</summary>
 internal static class Keys
 {
     public static SimpleCalculator Press(this SimpleCalculator calc, string keys)
@@ -52,5 +52,6 @@ internal static class Keys
         ['+'] = ScientificOperator.Add, ['-'] = ScientificOperator.Subtract,
         ['*'] = ScientificOperator.Multiply, ['/'] = ScientificOperator.Divide,
         ['^'] = ScientificOperator.Power, ['P'] = ScientificOperator.Permutations,
+        ['C'] = ScientificOperator.Combinations,
     };
 }

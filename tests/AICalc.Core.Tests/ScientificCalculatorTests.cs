@@ -18,6 +18,7 @@ public class ScientificCalculatorTests
     [InlineData("50*10%=", false, "5", "50 × 10% =")]
     [InlineData("1.5E3", false, "1.5e+3", "")]
     [InlineData("2E~12+1=", false, "1.000000000002", "2e-12 + 1 =")]
+    [InlineData("1100C1098=", false, "604450", "1100 nCr 1098 =")]
     public void KeysGiveTheDisplayAndExpression(string keys, bool chain, string display, string expression)
     {
         var calc = new ScientificCalculator { ChainMode = chain }.Press(keys);

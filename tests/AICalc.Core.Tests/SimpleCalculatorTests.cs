@@ -24,6 +24,7 @@ public class SimpleCalculatorTests
     [InlineData("200+20%", "40", "200 +")]       // + and − take a share of the left side
     [InlineData("200+20%=", "240", "200 + 40 =")]
     [InlineData("200+20%+", "240", "240 +")]     // a computed right side folds too
+    [InlineData("9+~+", "0", "0 +")]             // so does the total negated after an operator
     [InlineData("50*20%=", "10", "50 × 0.2 =")]  // × and ÷ take 20 % as 0.2
     [InlineData("2+3=7=", "7", "7 =")]           // a new number after = drops the repeat
     [InlineData("7=", "7", "7 =")]
