@@ -355,13 +355,13 @@ public sealed partial class ScientificCalculator
         }
 
         double value = _current / 100;
-        // After + or −, percent is taken of the left operand, so 200 + 10 % gives 20; otherwise it
-        // is just x / 100.
+        // After + or −, percent is taken of the left operand (the running total before the
+        // operator), so 200 + 10 % gives 20; otherwise it is just x / 100.
         if (_tokens.Count >= 2
-            && _tokens[^1] is OperatorToken { Op: ScientificOperator.Add or ScientificOperator.Subtract }
-            && _tokens[^2] is NumberToken baseToken)
+            && _tokens[^1] is OperatorToken { Op: ScientificOperator.Add or ScientificOperator.Subtract } last
+            && TryEvaluate(_tokens.GetRange(0, _tokens.Count - 1), last.Op, ChainMode, out double left, out _))
         {
-            value = baseToken.Value * _current / 100;
+            value = left * _current / 100;
         }
         _operandText = Format(_current) + "%";
         ShowOperand(value);

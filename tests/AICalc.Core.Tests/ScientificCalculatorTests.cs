@@ -15,6 +15,7 @@ public class ScientificCalculatorTests
     [InlineData("2*(3+4=", false, "14", "2 × (3 + 4) =")] // an open bracket closes at =
     [InlineData("10-+2=", false, "12", "10 + 2 =")]      // a second operator replaces the first
     [InlineData("200+10%=", false, "220", "200 + 10% =")]
+    [InlineData("50+50+10%=", false, "110", "50 + 50 + 10% =")] // % of the running total
     [InlineData("50*10%=", false, "5", "50 × 10% =")]
     [InlineData("1.5E3", false, "1.5e+3", "")]
     [InlineData("2E~12+1=", false, "1.000000000002", "2e-12 + 1 =")]
