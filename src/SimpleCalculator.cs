@@ -509,9 +509,9 @@ public sealed class SimpleCalculator
         }
 
         var magnitude = Math.Abs(value);
-        // Counts the digits before the point; for 12345.6, Log10 is about 4.09, so 5. Values below
+        // Counts the digits before the point; for 12345.6, the whole part 12345 has 5. Values below
         // 1 count 0.
-        var integerDigits = magnitude >= 1m ? (int)Math.Floor(Math.Log10((double)magnitude)) + 1 : 0;
+        var integerDigits = magnitude >= 1m ? decimal.Truncate(magnitude).ToString(Inv).Length : 0;
         // Below 1E-15, rounding to sixteen places would show 0, so such values switch to
         // scientific notation instead.
         if (integerDigits > MaxInputDigits || magnitude < 0.000000000000001m)

@@ -29,6 +29,7 @@ public class SimpleCalculatorTests
     [InlineData("2+3=7=", "7", "7 =")]           // a new number after = drops the repeat
     [InlineData("7=", "7", "7 =")]
     [InlineData("12345678901234567", "1234567890123456", "")]
+    [InlineData("999.9999999999999=", "999.9999999999999", "999.9999999999999 =")] // sixteen digits just under 1000
     public void KeysGiveTheDisplayAndExpression(string keys, string display, string expression)
     {
         var calc = new SimpleCalculator().Press(keys);
