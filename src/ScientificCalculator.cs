@@ -363,6 +363,7 @@ public sealed partial class ScientificCalculator
         {
             value = left * _current / 100;
         }
+        if (double.IsInfinity(value)) { SetError("Overflow"); return; }
         _operandText = Format(_current) + "%";
         ShowOperand(value);
         UpdateExpression();
@@ -391,6 +392,8 @@ public sealed partial class ScientificCalculator
     public void MemoryRecall()
     {
         if (Memory is not { } value) return;
+        // M+ or M− past the largest double leaves an infinite memory, recalled as an overflow.
+        if (double.IsInfinity(value)) { SetError("Overflow"); return; }
         BeginInput();
         _operandText = null;
         ShowOperand(value);

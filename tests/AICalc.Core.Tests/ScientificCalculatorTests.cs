@@ -98,6 +98,11 @@ public class ScientificCalculatorTests
         calc.MemoryClear();
         calc.MemoryRecall();
         Assert.Equal(("9", null), (calc.Display, calc.Memory));
+        calc.Press("9E999");                               // clamped to the largest double
+        calc.MemoryAdd();
+        calc.MemoryAdd();
+        calc.MemoryRecall();
+        Assert.Equal("Overflow", calc.Display);
     }
 
     [Theory]
@@ -121,6 +126,7 @@ public class ScientificCalculatorTests
     [InlineData("0/0=", "Result is undefined")]
     [InlineData("1+5/0+", "Cannot divide by zero")]
     [InlineData("3000000000P3000000000=", "Overflow")]
+    [InlineData("1E200+%", "Overflow")]
     public void OperatorErrors(string keys, string error) =>
         Assert.Equal(error, new ScientificCalculator().Press(keys).Error);
 
