@@ -642,10 +642,10 @@ public sealed partial class ScientificCalculator
         // n nCr r equals n nCr (n − r), and the smaller of the two keeps the partial products below
         // the result.
         if (combinations) r = Math.Min(r, n - r);
-        // Dividing step by step by i + 1 keeps the nCr partial products small; the running value
-        // can pick up rounding, which Math.Round removes, e.g. 5 nCr 2 = 5/1 × 4/2 = 10. Once the
-        // product overflows it stays infinite, so the loop stops there.
-        for (double i = 0; i < r && !double.IsInfinity(counted); i++) counted *= (n - i) / (combinations ? i + 1 : 1);
+        // Dividing step by step by i + 1 keeps the nCr partial products small; each step is a whole
+        // number, so Math.Round removes its rounding before it builds up, e.g. 5 nCr 2 = 5/1 × 4/2
+        // = 10. Once the product overflows it stays infinite, so the loop stops there.
+        for (double i = 0; i < r && !double.IsInfinity(counted); i++) counted = Math.Round(counted * ((n - i) / (combinations ? i + 1 : 1)));
         return Math.Round(counted);
     }
 

@@ -20,6 +20,7 @@ public class ScientificCalculatorTests
     [InlineData("1.5E3", false, "1.5e+3", "")]
     [InlineData("2E~12+1=", false, "1.000000000002", "2e-12 + 1 =")]
     [InlineData("1100C1098=", false, "604450", "1100 nCr 1098 =")]
+    [InlineData("54C22=", false, "780512175396135", "54 nCr 22 =")]
     public void KeysGiveTheDisplayAndExpression(string keys, bool chain, string display, string expression)
     {
         var calc = new ScientificCalculator { ChainMode = chain }.Press(keys);
