@@ -646,7 +646,7 @@ public sealed partial class ScientificCalculator
         // number, so Math.Round removes its rounding before it builds up, e.g. 5 nCr 2 = 5/1 × 4/2
         // = 10. Once the product overflows it stays infinite, so the loop stops there.
         for (double i = 0; i < r && !double.IsInfinity(counted); i++) counted = Math.Round(counted * ((n - i) / (combinations ? i + 1 : 1)));
-        return Math.Round(counted);
+        return counted;
     }
 
     private static double Factorial(double x)
